@@ -70,5 +70,22 @@ namespace NationalInstruments.VeriStand.Compiler.Tests
             DynamicDataCache small = new DynamicDataCache(new[] { m_first, m_second }, 1);
             Assert.Equal(ErrorCode.TooManyAliasesInSystem, Register(small, out offsets, m_vector).Code);
         }
+
+        [Fact]
+        public void RegisterDynamicSharing_FailedSessionLeavesNoEntryInSharedSlots()
+        {
+            DynamicDataCache cache = new DynamicDataCache(new[] { m_first, m_second }, 2);
+            ulong sessionID;
+            int[] offsets;
+            DynamicRegistrationCollection[] exports, imports;
+            cache.RegisterDynamicSharing(new BaseNodeType[] { m_reader }, new BaseNodeType[] { m_scalar }, out sessionID, out offsets, out exports, out imports);
+            Assert.Equal(ErrorCode.TooManyAliasesInSystem, Register(cache, out offsets, m_scalar, m_vector).Code);
+
+            cache.UnRegisterDynamicSharing(sessionID, out exports, out imports);
+
+            Assert.Equal(-1, cache.LookupDynamicDataOffset(m_reader, m_scalar));
+            Assert.False(Register(cache, out offsets, m_vector).IsError);
+            Assert.Equal(4, offsets[0]);
+        }
     }
 }

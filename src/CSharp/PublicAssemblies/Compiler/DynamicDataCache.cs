@@ -155,11 +155,11 @@ namespace NationalInstruments.VeriStand.Compiler
                     // unregister whatever possibly registered to return error
                     newExportList = new DynamicRegistrationCollection[0];
                     newImportList = new DynamicRegistrationCollection[0];
-                    foreach (TargetType modifiedTarget in localExportDic.Keys)
+                    foreach (TargetType modifiedTarget in targetInSession)
                     {
                         m_dynamicTable[modifiedTarget].UnregisterExportChannelSession(sessionID);
                     }
-                    foreach (TargetType modifiedTarget in localImportDic.Keys)
+                    foreach (TargetType modifiedTarget in targetInSession)
                     {
                         m_dynamicTable[modifiedTarget].UnImportChannelFromOtherTarget(sessionID);
                     }

@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace NationalInstruments.VeriStand.SystemStorage
 {
-    public enum NodeType { Node, Root, TargetSections, Target, Section, Channel, CHANNEL = Channel, Alias, WAVEFORM, Parameter }
+    public enum NodeType { Node, Channel, CHANNEL = Channel, Alias, WAVEFORM }
 
     public enum PropertyContent { NUMERIC, STRING, BOOLEAN, CONNECTED, DataSource, DataSourceType = DataSource }
 
@@ -270,11 +270,6 @@ namespace NationalInstruments.VeriStand.SystemStorage
 
     public class RootType : BaseNodeType
     {
-        public override NodeType GetNodeType()
-        {
-            return NodeType.Root;
-        }
-
         public override IInspectorResult Accept(IVisitorWithInspection visitor)
         {
             return visitor.Visit(this);
@@ -283,11 +278,6 @@ namespace NationalInstruments.VeriStand.SystemStorage
 
     public class TargetSectionsType : BaseNodeType
     {
-        public override NodeType GetNodeType()
-        {
-            return NodeType.TargetSections;
-        }
-
         public override IInspectorResult Accept(IVisitorWithInspection visitor)
         {
             return visitor.Visit(this);
@@ -300,11 +290,6 @@ namespace NationalInstruments.VeriStand.SystemStorage
         public SectionType[] Section
         {
             get { return ChildrenOfType<SectionType>(); }
-        }
-
-        public override NodeType GetNodeType()
-        {
-            return NodeType.Target;
         }
 
         public override IInspectorResult Accept(IVisitorWithInspection visitor)
@@ -325,11 +310,6 @@ namespace NationalInstruments.VeriStand.SystemStorage
         public SectionType[] Section
         {
             get { return ChildrenOfType<SectionType>(); }
-        }
-
-        public override NodeType GetNodeType()
-        {
-            return NodeType.Section;
         }
 
         public override IInspectorResult Accept(IVisitorWithInspection visitor)
@@ -422,11 +402,6 @@ namespace NationalInstruments.VeriStand.SystemStorage
 
     public class ParameterType : BaseNodeType
     {
-        public override NodeType GetNodeType()
-        {
-            return NodeType.Parameter;
-        }
-
         public override IInspectorResult Accept(IVisitorWithInspection visitor)
         {
             return visitor.Visit(this);

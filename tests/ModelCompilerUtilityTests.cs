@@ -16,6 +16,15 @@ namespace NationalInstruments.VeriStand.Compiler.Tests
             return port;
         }
 
+        /// <summary>Compiles the model's table from tableIndex on; returns the twelve outputs in their order.</summary>
+        private static int[] CompileTable(BaseNodeType model, ref int tableIndex)
+        {
+            int[] o = new int[12];
+            Assert.False(ModelCompilerUtility.CompileModelTableIndices(model, ref tableIndex,
+                out o[0], out o[1], out o[2], out o[3], out o[4], out o[5], out o[6], out o[7], out o[8], out o[9], out o[10], out o[11]).IsError);
+            return o;
+        }
+
         [Fact]
         public void CompileModelTableIndices_LaysOutPortsSignalsAndExecutionVariables()
         {
@@ -30,9 +39,7 @@ namespace NationalInstruments.VeriStand.Compiler.Tests
             Assert.False(sd.Compile().IsError);
 
             int tableIndex = 10;
-            int[] o = new int[12];
-            Assert.False(ModelCompilerUtility.CompileModelTableIndices(model, ref tableIndex,
-                out o[0], out o[1], out o[2], out o[3], out o[4], out o[5], out o[6], out o[7], out o[8], out o[9], out o[10], out o[11]).IsError);
+            int[] o = CompileTable(model, ref tableIndex);
 
             // execution variables, signals, outports, inports: length, data index, buffer index
             Assert.Equal(new[] { 2, 8, 17, 3, 7, 14, 1, 6, 13, 3, 3, 10 }, o);
@@ -57,11 +64,8 @@ namespace NationalInstruments.VeriStand.Compiler.Tests
             Port(inports, "in", 1, 2, 1).SetDataSourceValue("DataSource", output);
             Assert.False(sd.Compile().IsError);
             int tableIndex = 0;
-            int[] o = new int[12];
-            ModelCompilerUtility.CompileModelTableIndices(source, ref tableIndex,
-                out o[0], out o[1], out o[2], out o[3], out o[4], out o[5], out o[6], out o[7], out o[8], out o[9], out o[10], out o[11]);
-            ModelCompilerUtility.CompileModelTableIndices(reader, ref tableIndex,
-                out o[0], out o[1], out o[2], out o[3], out o[4], out o[5], out o[6], out o[7], out o[8], out o[9], out o[10], out o[11]);
+            CompileTable(source, ref tableIndex);
+            CompileTable(reader, ref tableIndex);
 
             int[] lengths, sources, targets;
             Assert.False(ModelCompilerUtility.CompileInternalModelMaps(reader, out lengths, out sources, out targets).IsError);

@@ -25,6 +25,7 @@ namespace NationalInstruments.VeriStand.Compiler.Tests
             Assert.Equal(4, ChannelLookupUtils.GetChannelDataOffset(reader, exported));
             Assert.Equal(4, ChannelLookupUtils.GetChannelDataOffset(reader, alias));
             Assert.Equal(-1, ChannelLookupUtils.GetChannelDataOffset(reader, Node(first, "System Channels", "Delta T")));
+            Assert.Equal(-1, ChannelLookupUtils.GetChannelDataOffset(alias, exported));
             Assert.ThrowsAny<Exception>(() => ChannelLookupUtils.GetChannelDataOffset(reader, null));
             Assert.ThrowsAny<Exception>(() => ChannelLookupUtils.GetChannelDataOffset(reader, new AliasType()));
         }
@@ -42,12 +43,14 @@ namespace NationalInstruments.VeriStand.Compiler.Tests
             Channel(device, "Scaled2").IsScalable = true;
             ChannelType outside = Channel(Section(target, "User"), "Outside");
             SectionType onTarget = Section(target, "On Target");
+            ChannelType notImported = Channel(Section(sd.AddTarget("B"), "User"), "Not Imported");
             Assert.False(sd.Compile().IsError);
             IDCache.AddNodeToCache(6001, device);
             IDCache.AddNodeToCache(6002, data);
             IDCache.AddNodeToCache(6003, Node(device, "Scaled2"));
             IDCache.AddNodeToCache(6004, outside);
             IDCache.AddNodeToCache(6005, onTarget);
+            IDCache.AddNodeToCache(6006, notImported);
 
             int handle;
             Assert.False(ChannelLookupUtils.GetChannelDataReference(6002, 6001, false, out handle).IsError);
@@ -56,6 +59,8 @@ namespace NationalInstruments.VeriStand.Compiler.Tests
             Assert.Equal(unchecked((int)0xE0000000u) | 1 * 8, handle);
             ChannelLookupUtils.GetChannelDataReference(6004, 6001, false, out handle);
             Assert.Equal(0x20000000 | 6 * 8, handle);
+            ChannelLookupUtils.GetChannelDataReference(6006, 6001, false, out handle);
+            Assert.Equal(0, handle & unchecked((int)0xE0000000u));
 
             Assert.Equal(ErrorCode.ChannelDataReferenceFailure, ChannelLookupUtils.GetChannelDataReference(6004, 6001, true, out handle).Code);
             Assert.Equal(ErrorCode.NodeNotFondInCache, ChannelLookupUtils.GetChannelDataReference(6002, 6999, false, out handle).Code);

@@ -67,6 +67,10 @@ namespace NationalInstruments.VeriStand.Compiler.Tests
             DynamicDataCache firstOnly = new DynamicDataCache(new[] { m_first }, 3);
             Assert.Equal(ErrorCode.DynamicDataNotSupportedInTarget, Register(firstOnly, out offsets, m_scalar).Code);
 
+            DynamicDataCache cache = new DynamicDataCache(new[] { m_first, m_second }, 3);
+            Assert.Equal(ErrorCode.DynamicDataNotSupportedInTarget, Register(cache, out offsets, m_scalar, new ChannelType { Name = "No Target" }).Code);
+            Assert.Equal(-1, cache.LookupDynamicDataOffset(m_reader, m_scalar));
+
             DynamicDataCache small = new DynamicDataCache(new[] { m_first, m_second }, 1);
             Assert.Equal(ErrorCode.TooManyAliasesInSystem, Register(small, out offsets, m_vector).Code);
         }

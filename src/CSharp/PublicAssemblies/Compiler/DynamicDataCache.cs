@@ -58,7 +58,7 @@ namespace NationalInstruments.VeriStand.Compiler
             {
                 ChannelType dataChannelForSource = NationalInstruments.VeriStand.SystemStorage.Utilities.NodeLookup.ResolveToAChannel(dataSource);
                 TargetType owningTarget = NationalInstruments.VeriStand.SystemStorage.Utilities.NodeLookup.GetOwningTarget(referencingNode) as TargetType;
-                if (dataChannelForSource != null && m_dynamicTable.ContainsKey(owningTarget))
+                if (dataChannelForSource != null && owningTarget != null && m_dynamicTable.ContainsKey(owningTarget))
                 {
                     return m_dynamicTable[owningTarget].LookupChannelDynamicDataOffset(dataChannelForSource);
                 }
@@ -98,7 +98,7 @@ namespace NationalInstruments.VeriStand.Compiler
                         TargetType importTarget = NationalInstruments.VeriStand.SystemStorage.Utilities.NodeLookup.GetOwningTarget(referencingNodes[i]) as TargetType;
                         TargetType exportTarget = NationalInstruments.VeriStand.SystemStorage.Utilities.NodeLookup.GetOwningTarget(dataSources[i]) as TargetType;
 
-                        if (!m_dynamicTable.ContainsKey(importTarget) || !m_dynamicTable.ContainsKey(exportTarget))
+                        if (importTarget == null || exportTarget == null || !m_dynamicTable.ContainsKey(importTarget) || !m_dynamicTable.ContainsKey(exportTarget))
                         {
                             throw new ProcessChannelException(ErrorCode.DynamicDataNotSupportedInTarget, "Target(s) does not have data sharing support");
                         }

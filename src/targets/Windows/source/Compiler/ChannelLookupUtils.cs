@@ -106,7 +106,7 @@ namespace NationalInstruments.VeriStand.Compiler
                 // They are in different targets. Now he actual data offset is retreived from the alias channel.
                 int targetIndex;
                 BaseNodeType owningTarget = NodeLookup.GetOwningTarget(referenceNode);
-                if (owningTarget.GetI32Property(SystemStorageProperties.K_TARGET_IDX, out targetIndex))
+                if (owningTarget != null && owningTarget.GetI32Property(SystemStorageProperties.K_TARGET_IDX, out targetIndex))
                 {
                     int[] dataOffsetsForTargets;
 
@@ -187,7 +187,7 @@ namespace NationalInstruments.VeriStand.Compiler
                         if (voltIndex >= 0)
                             referenceHandle |= 0x20000000u;
 
-                        referenceHandle |= unchecked((uint)(int.MinValue | voltIndex * 8));
+                        referenceHandle |= unchecked((uint)(int.MinValue | (voltIndex * 8 & 0x1FFFFFFF)));
                     }
                     else
                     {
@@ -196,7 +196,7 @@ namespace NationalInstruments.VeriStand.Compiler
                         if (channelDataOffset >= 0)
                             referenceHandle |= 0x20000000u;
 
-                        referenceHandle |= unchecked((uint)(channelDataOffset * 8));
+                        referenceHandle |= unchecked((uint)(channelDataOffset * 8 & 0x1FFFFFFF));
                     }
 
                     channelDataReference = (int)referenceHandle;

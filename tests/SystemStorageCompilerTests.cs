@@ -326,6 +326,7 @@ namespace NationalInstruments.VeriStand.Compiler.Tests
             sd.Compiler.AddChanToTargetExportListIfNecessary(reader, other);
             sd.Compiler.AddChanToTargetExportListIfNecessary(reader, user);
             sd.Compiler.AddChanToTargetExportListIfNecessary(Node(first, "System Channels"), Node(first, "System Channels", "Delta T"));
+            sd.Compiler.AddChanToTargetExportListIfNecessary(reader, new ChannelType { Name = "No Target" });
 
             ChannelType[] exports;
             TargetChannelsCollection[] imports;

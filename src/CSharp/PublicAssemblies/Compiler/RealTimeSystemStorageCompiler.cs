@@ -90,7 +90,7 @@ namespace NationalInstruments.VeriStand.Compiler
             BaseNodeType referenceTarget = NodeLookup.GetOwningTarget(referencedNode);
 
             // if their owner targets are not same, the referenced channel need to export to owner target
-            if (ownerTarget != referenceTarget)
+            if (ownerTarget != referenceTarget && referenceTarget != null)
             {
                 TargetCompiledInfo targetCompiledInfo = m_TargetCompiledList[referenceTarget as TargetType];
                 if (targetCompiledInfo != null)

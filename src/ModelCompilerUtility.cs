@@ -425,24 +425,24 @@ namespace NationalInstruments.VeriStand.Compiler
             if (model.GetI32Property(GroupPropertyName, out numberOfExecutionTargetsInSystemDefinition)
                 && numberOfExecutionTargetsInSystemDefinition > 0)
             {
-                SectionType exportSection = model.FindNodeMatchGUID("03D3B9E3-1485-13A6-56035B19B2245EB3", false).FirstOrDefault() as SectionType;
-                if (exportSection != null)
+                SectionType inportSection = model.FindNodeMatchGUID("03D3B9E3-1485-13A6-56035B19B2245EB3", false).FirstOrDefault() as SectionType;
+                if (inportSection != null)
                 {
-                    using (TraverseNodes traverse = new TraverseNodes(TraversalMode.ResolveReferencesToOriginal, exportSection,
+                    using (TraverseNodes traverse = new TraverseNodes(TraversalMode.ResolveReferencesToOriginal, inportSection,
                                             new TravNdMatchChannelFilter(TravNdMatchChannelFilter.ChannelFilterType.Writable)))
                     {
                         while (traverse.Next())
                         {
-                            ChannelType eportChannel = traverse.Current() as ChannelType;
+                            ChannelType inportChannel = traverse.Current() as ChannelType;
 
-                            string[] datasourceTypes = eportChannel.GetAllPropertiesWithType(PropertyContent.DataSourceType);
+                            string[] datasourceTypes = inportChannel.GetAllPropertiesWithType(PropertyContent.DataSourceType);
 
                             // Relationship is one endpoint or export to convert to one source.
                             if (datasourceTypes.Length > 0)
                             {
                                 BaseNodeType dataSource;
                                 // Read-only they will find the source reference relationship.
-                                if (eportChannel.GetDataSourceNodeValue(datasourceTypes[0], out dataSource)
+                                if (inportChannel.GetDataSourceNodeValue(datasourceTypes[0], out dataSource)
                                     && dataSource != null)
                                 {
                                     ChannelType dataSourceChannel = NodeLookup.ResolveToAChannel(dataSource);
@@ -494,7 +494,7 @@ namespace NationalInstruments.VeriStand.Compiler
 
                                             // Obtain target channel info
                                             int targetChannelIndex;
-                                            if (!eportChannel.GetI32Property(ModelTableOffsetPropertyName, out targetChannelIndex))
+                                            if (!inportChannel.GetI32Property(ModelTableOffsetPropertyName, out targetChannelIndex))
                                             {
                                                 return new Error(ErrorCode.InternalError,
                                                     "Internal error. Expected model table offsets not found.");

@@ -167,9 +167,9 @@ namespace NationalInstruments.VeriStand.Compiler
                 var aliasDefinitionNode = m_root.FindNodeMatchGUID("e11f4519-09e6-4fb0-99df-2967c4313d67");
                 if (aliasDefinitionNode != null)
                 {
-                    bool doNotAllowUnmappedAliasses = false;
-                    aliasDefinitionNode.GetBooleanProperty("DoNotAllowUnmappedAliases", out doNotAllowUnmappedAliasses);
-                    if (doNotAllowUnmappedAliasses)
+                    bool doNotAllowUnmappedAliases = false;
+                    aliasDefinitionNode.GetBooleanProperty("DoNotAllowUnmappedAliases", out doNotAllowUnmappedAliases);
+                    if (doNotAllowUnmappedAliases)
                     {
                         var aliasFilter = new TravNdMatchNodeTypeFilter(NodeType.Alias);
                         using (var traversal = new TraverseNodes(TraversalMode.DepthFirstPreorder, aliasDefinitionNode, aliasFilter))
@@ -177,9 +177,9 @@ namespace NationalInstruments.VeriStand.Compiler
                             while (traversal.Next())
                             {
                                 AliasType alias = traversal.Current() as AliasType;
-                                BaseNodeType refenceNode;
-                                alias.GetDependentNodeValue(SystemStorageProperties.K_ALIAS_REFERENCENODE_PROP, out refenceNode);
-                                if (refenceNode == null)
+                                BaseNodeType referenceNode;
+                                alias.GetDependentNodeValue(SystemStorageProperties.K_ALIAS_REFERENCENODE_PROP, out referenceNode);
+                                if (referenceNode == null)
                                 {
                                     return new Error(ErrorCode.CompilerUnMappedAlias,
                                         string.Format(CultureInfo.CurrentCulture, Properties.Resources.UnmappedAlias, alias.Name));
@@ -197,7 +197,7 @@ namespace NationalInstruments.VeriStand.Compiler
                     {
                         return new Error(ErrorCode.targetCompiledInfoNotFound);
                     }
-                    targetCompiledInfo.UpdateSytemChannelDefaults();
+                    targetCompiledInfo.UpdateSystemChannelDefaults();
                 }
             }
             catch (VeriStandException ex)

@@ -53,7 +53,7 @@ namespace NationalInstruments.VeriStand.Compiler
         /// <summary>
         /// Visits element hierarchies to create the channel hierarchy
         /// </summary>
-        private void visitHierarhcyForChannel(BaseNodeType element)
+        private void visitHierarchyForChannel(BaseNodeType element)
         {
             IVisitorWithInspection customInspectorVisitor = null;
             
@@ -107,7 +107,7 @@ namespace NationalInstruments.VeriStand.Compiler
             {
                 foreach (SectionType childSection in element.Section)
                 {
-                    visitHierarhcyForChannel(childSection);
+                    visitHierarchyForChannel(childSection);
                 }
             }
             #endregion
@@ -150,7 +150,7 @@ namespace NationalInstruments.VeriStand.Compiler
 
                 foreach (SectionType section in sortedSections)
                 {
-                    visitHierarhcyForChannel(section);
+                    visitHierarchyForChannel(section);
                 }
             }
 

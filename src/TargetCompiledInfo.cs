@@ -499,7 +499,7 @@ namespace NationalInstruments.VeriStand.Compiler
 
         }
 
-        internal void UpdateSytemChannelDefaults()
+        internal void UpdateSystemChannelDefaults()
         {
             int maxStreamChannels;
             m_Target.GetI32Property("Streamed Channels", out maxStreamChannels);

@@ -56,8 +56,8 @@ namespace NationalInstruments.VeriStand.Compiler
         {
             lock (m_sessionMap)
             {
-                ChannelType dataChannelForSource = NationalInstruments.VeriStand.SystemStorage.Utilities.NodeLookup.ResolveToAChannel(dataSource);
-                TargetType owningTarget = NationalInstruments.VeriStand.SystemStorage.Utilities.NodeLookup.GetOwningTarget(referencingNode) as TargetType;
+                ChannelType dataChannelForSource = NodeLookup.ResolveToAChannel(dataSource);
+                TargetType owningTarget = NodeLookup.GetOwningTarget(referencingNode) as TargetType;
                 if (dataChannelForSource != null && owningTarget != null && m_dynamicTable.ContainsKey(owningTarget))
                 {
                     return m_dynamicTable[owningTarget].LookupChannelDynamicDataOffset(dataChannelForSource);
@@ -90,13 +90,13 @@ namespace NationalInstruments.VeriStand.Compiler
                 {
                     for (int i = 0; i < dataSources.Length; i++)
                     {
-                        ChannelType dataSourceChannel = NationalInstruments.VeriStand.SystemStorage.Utilities.NodeLookup.ResolveToAChannel(dataSources[i]);
+                        ChannelType dataSourceChannel = NodeLookup.ResolveToAChannel(dataSources[i]);
                         if (dataSourceChannel == null)
                         {
                             throw new ProcessChannelException(ErrorCode.SentinelError, "Dynamic data mapping require a channel for data source");
                         }
-                        TargetType importTarget = NationalInstruments.VeriStand.SystemStorage.Utilities.NodeLookup.GetOwningTarget(referencingNodes[i]) as TargetType;
-                        TargetType exportTarget = NationalInstruments.VeriStand.SystemStorage.Utilities.NodeLookup.GetOwningTarget(dataSources[i]) as TargetType;
+                        TargetType importTarget = NodeLookup.GetOwningTarget(referencingNodes[i]) as TargetType;
+                        TargetType exportTarget = NodeLookup.GetOwningTarget(dataSources[i]) as TargetType;
 
                         if (importTarget == null || exportTarget == null || !m_dynamicTable.ContainsKey(importTarget) || !m_dynamicTable.ContainsKey(exportTarget))
                         {

@@ -101,7 +101,7 @@ namespace NationalInstruments.VeriStand.Compiler
                     return result;
                 }
 
-                inportsLength = ((tableIndex - inportsBufferIndex));
+                inportsLength = tableIndex - inportsBufferIndex;
             }
 
             BaseNodeType oportSection = model.FindNodeMatchGUID("03D3B9F3-1485-13A6-5698C14838D6AA3C", false).FirstOrDefault();
@@ -114,7 +114,7 @@ namespace NationalInstruments.VeriStand.Compiler
                     return result;
                 }
 
-                outportsLength = ((tableIndex - outportsBufferIndex));
+                outportsLength = tableIndex - outportsBufferIndex;
             }
 
            
@@ -131,7 +131,7 @@ namespace NationalInstruments.VeriStand.Compiler
                     return result;
                 }
 
-                signalsLength = ((tableIndex - signalsBufferIndex));
+                signalsLength = tableIndex - signalsBufferIndex;
             }
 
             BaseNodeType localsSection = model.FindNodeMatchGUID("03D3BA9F-1485-13A6-56E3D5196780015F", false).FirstOrDefault();
@@ -144,7 +144,7 @@ namespace NationalInstruments.VeriStand.Compiler
                     return result;
                 }
 
-                executionVariablesLength = ((tableIndex - executionVariablesBufferIndex));
+                executionVariablesLength = tableIndex - executionVariablesBufferIndex;
             }
 
             return Error.NoError;

@@ -79,7 +79,7 @@ namespace NationalInstruments.VeriStand.Compiler
         /// point, but this supports it up through compile utility generator right now.
         /// </summary>
         /// <returns>Channel hierarchy in proper order</returns>
-        private ChannelOffsetBlankResult ProcessInputOutputChannels(ref List<NationalInstruments.VeriStand.SystemStorage.ChannelType> unorderedList)
+        private ChannelOffsetBlankResult ProcessInputOutputChannels(ref List<ChannelType> unorderedList)
         {
             Regex parseVector = new Regex(@"\(\d+,\d+\)$");
             Regex parseDecimal = new Regex(@"\d+");
@@ -87,7 +87,7 @@ namespace NationalInstruments.VeriStand.Compiler
             // This is being removed, currenlty still writing to the system definition and relying on this property 
             // in the project extensibility library until we can refactor how we handle differently ordered and differently sized, yet related, channels
             unorderedList.Sort(
-                delegate(NationalInstruments.VeriStand.SystemStorage.ChannelType x, NationalInstruments.VeriStand.SystemStorage.ChannelType y)
+                delegate(ChannelType x, ChannelType y)
                 {
                     if (x.IsReferenceSameObject(y))
                     {
@@ -95,10 +95,10 @@ namespace NationalInstruments.VeriStand.Compiler
                     }
 
                     int xInd = -1;
-                    x.GetI32Property(ModelInputOutputChannelOffsetTraversal._indexProperty, out xInd);
+                    x.GetI32Property(_indexProperty, out xInd);
 
                     int yInd = -1;
-                    y.GetI32Property(ModelInputOutputChannelOffsetTraversal._indexProperty, out yInd);
+                    y.GetI32Property(_indexProperty, out yInd);
 
                     if (xInd == yInd)
                     {
@@ -141,12 +141,12 @@ namespace NationalInstruments.VeriStand.Compiler
 
         public IInspectorResult Visit(SectionType element)
         {
-            List<NationalInstruments.VeriStand.SystemStorage.ChannelType> channels = new List<NationalInstruments.VeriStand.SystemStorage.ChannelType>();
+            List<ChannelType> channels = new List<ChannelType>();
 
             #region Child Channels
             if (element.Channel != null)
             {
-                foreach (NationalInstruments.VeriStand.SystemStorage.ChannelType channel in element.Channel)
+                foreach (ChannelType channel in element.Channel)
                 {
                     channels.Add(channel);
                 }

@@ -29,7 +29,6 @@ namespace NationalInstruments.VeriStand.Compiler
 
         public Error AddParamData(string expression, int row_dims, int col_dims, int param_index, int data_offset, int mdl_index)
         {
-            Error error = Error.NoError;
             if (expression != m_expression)
             {
                 return new Error(ErrorCode.InvalidWorkspaceVarAssignment, "Invalid parameter assignment.");
@@ -42,7 +41,7 @@ namespace NationalInstruments.VeriStand.Compiler
             m_param_indices.Add(param_index);
             m_data_offsets.Add(data_offset);
             m_model_indices.Add(mdl_index);
-            return error;
+            return Error.NoError;
         }
 
         public string expression

@@ -38,7 +38,7 @@ namespace NationalInstruments.VeriStand.Compiler
             CompilerOptions = new CompilerOptions { DoNotStartModels = false };
             if (m_root != null)
             {
-                BaseNodeType[] targetsNode = ((BaseNodeType)(m_root.FindNodeMatchGUID("eb379619-68d7-4d81-be90-c0bc511cdc10", false)[0] as TargetSectionsType))
+                BaseNodeType[] targetsNode = (m_root.FindNodeMatchGUID("eb379619-68d7-4d81-be90-c0bc511cdc10", false)[0] as TargetSectionsType)
                     .GetNodeChildren();
                 int targetIdx = 0;
                 foreach (BaseNodeType targetNode in targetsNode)
@@ -116,8 +116,8 @@ namespace NationalInstruments.VeriStand.Compiler
 
                 // Process System storage targets compilation.
                 // In two parts, first part calculate compile information for target, then make target link by processing channel export properties.
-                var enumerator = (((BaseNodeType)(m_root.FindNodeMatchGUID("eb379619-68d7-4d81-be90-c0bc511cdc10", false)[0]
-                    as TargetSectionsType)).ChildOnlyEnumerator);
+                var enumerator = (m_root.FindNodeMatchGUID("eb379619-68d7-4d81-be90-c0bc511cdc10", false)[0]
+                    as TargetSectionsType).ChildOnlyEnumerator;
                 while (enumerator.MoveNext())
                 {
                     TargetCompiledInfo targetCompiledInfo = GetTargetCompiledInfo(enumerator.Current as TargetType);

@@ -273,7 +273,7 @@ namespace NationalInstruments.VeriStand.Compiler
         {
             // Get model name to build a mapping between manually named parameters in pcexpr.txt
             // to model index and step name
-            SectionType SECT_SYSTEM = (m_Target.FindNodeMatchGUID("03D3B976-1485-13A6-5604255F981010CE", false)[0] as SectionType);
+            SectionType SECT_SYSTEM = m_Target.FindNodeMatchGUID("03D3B976-1485-13A6-5604255F981010CE", false)[0] as SectionType;
             var enumerator = SECT_SYSTEM.ChildOnlyEnumerator;
             while (enumerator.MoveNext())
             {
@@ -347,7 +347,6 @@ namespace NationalInstruments.VeriStand.Compiler
                 }
             }
             m_dataOffsetState += length;
-            content = PropertyContent.NUMERIC;
             if (channel.HasNodeProperty(SystemStorageProperties.K_CHAN_DATASOURCE_PROP, out content))
             {
                 BaseNodeType operatedNode = null;
@@ -379,7 +378,7 @@ namespace NationalInstruments.VeriStand.Compiler
                     m_StorageCompiler.GetTargetCompiledInfo(owningTargetType).m_ChannelNeedToExport.Add(sourceChannel);
 
                     HashSet<ChannelType> channelsToImport = null;
-                    if ((m_ChannelToImport.TryGetValue(owningTargetType, out channelsToImport)) == false)
+                    if (!m_ChannelToImport.TryGetValue(owningTargetType, out channelsToImport))
                     {
                         channelsToImport = new HashSet<ChannelType>();
                         m_ChannelToImport.Add(owningTargetType, channelsToImport);
@@ -408,7 +407,7 @@ namespace NationalInstruments.VeriStand.Compiler
                     TargetType owningTargetType = NodeLookup.GetOwningTarget(operatedNode) as TargetType;
                     m_StorageCompiler.GetTargetCompiledInfo(owningTargetType).m_ChannelNeedToExport.Add(operatedNode as ChannelType);
                     HashSet<ChannelType> channelsToImport = null;
-                    if ((m_ChannelToImport.TryGetValue(owningTargetType, out channelsToImport)) == false)
+                    if (!m_ChannelToImport.TryGetValue(owningTargetType, out channelsToImport))
                     {
                         channelsToImport = new HashSet<ChannelType>();
                         m_ChannelToImport.Add(owningTargetType, channelsToImport);
@@ -525,7 +524,7 @@ namespace NationalInstruments.VeriStand.Compiler
             // get Delta T node, set value to engineRate
             channelNames = new string[] { "Delta T" };
             communicationSection.FindNode(channelNames, out tempNode);
-            ((ChannelType)tempNode).DefaultValue = new double[] { (engRate == 0) ? (0) : (1 / engRate) };
+            ((ChannelType)tempNode).DefaultValue = new double[] { engRate == 0 ? 0 : 1 / engRate };
         }
         #endregion
     }

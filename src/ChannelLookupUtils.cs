@@ -179,7 +179,7 @@ namespace NationalInstruments.VeriStand.Compiler
                         int voltIndex;
                         
                         // Get the volt data index for the channel
-                        if (!resolvedChannel.GetI32Property("_rt.Volt.Offset", out voltIndex))
+                        if (!resolvedChannel.GetI32Property(SystemStorageProperties.K_CHAN_VOLTOFFSET, out voltIndex))
                         {
                             return new Error(ErrorCode.InternalError, "Scalable channel found with no volt index. The System Definition might not be compiled correctly.");
                         }

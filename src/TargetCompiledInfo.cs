@@ -503,9 +503,9 @@ namespace NationalInstruments.VeriStand.Compiler
             int maxStreamChannels;
             m_Target.GetI32Property("Streamed Channels", out maxStreamChannels);
             int actualDataSize;
-            m_Target.GetI32Property("_rt.Target.Data.Size", out actualDataSize);
+            m_Target.GetI32Property(SystemStorageProperties.K_TARGET_DATASIZE, out actualDataSize);
             int actualDataImportSize;
-            m_Target.GetI32Property("_rt.Target.DataImport.Size", out actualDataImportSize);
+            m_Target.GetI32Property(SystemStorageProperties.K_TARGET_DATAIMPORTSIZE, out actualDataImportSize);
             int streamRate;
             m_Target.GetI32Property("Stream Rate", out streamRate);
             double engRate;

@@ -435,7 +435,7 @@ namespace NationalInstruments.VeriStand.Compiler
                         {
                             ChannelType inportChannel = traverse.Current() as ChannelType;
 
-                            string[] datasourceTypes = inportChannel.GetAllPropertiesWithType(PropertyContent.DataSourceType);
+                            string[] datasourceTypes = inportChannel.GetAllPropertiesWithType(PropertyContent.DataSource);
 
                             // Relationship is one endpoint or export to convert to one source.
                             if (datasourceTypes.Length > 0)

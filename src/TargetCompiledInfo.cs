@@ -135,7 +135,7 @@ namespace NationalInstruments.VeriStand.Compiler
             voltArray = new double[nVoltMem];
             faultArray = new double[nFaultMem];
 
-            TravNdMatchNodeTypeFilter travNdMatchNodeTypeFilter = new TravNdMatchNodeTypeFilter(NodeType.CHANNEL);
+            TravNdMatchNodeTypeFilter travNdMatchNodeTypeFilter = new TravNdMatchNodeTypeFilter(NodeType.Channel);
 
             using (var nodeTraversal = new TraverseNodes(TraversalMode.LEAF_ONLY, m_Target, travNdMatchNodeTypeFilter))
             {
@@ -243,7 +243,7 @@ namespace NationalInstruments.VeriStand.Compiler
 
             TravNdMatchNodeTypeFilter travNdMatchNodeTypeFilter = new TravNdMatchNodeTypeFilter(NodeType.WAVEFORM);
 
-            using (var nodeTraversal = new TraverseNodes(TraversalMode.DEPTH_FIRST, m_Target, travNdMatchNodeTypeFilter))
+            using (var nodeTraversal = new TraverseNodes(TraversalMode.DepthFirstPreorder, m_Target, travNdMatchNodeTypeFilter))
             {
                 while (nodeTraversal.Next())
                 {
@@ -356,7 +356,7 @@ namespace NationalInstruments.VeriStand.Compiler
                 {
                     throw new ProcessChannelException(ErrorCode.InvalidDataSourceNodeValue, channel.NodePath + " mapped source node invalid");
                 }
-                else if (operatedNode.GetNodeType() != NodeType.CHANNEL)
+                else if (operatedNode.GetNodeType() != NodeType.Channel)
                 {
                     throw new ProcessChannelException(ErrorCode.DataSourceValueNotLinkedToAChannel, channel.NodePath + " mapped source node " + operatedNode.NodePath + " is not a Channel");
                 }

@@ -7,9 +7,9 @@ using System.Linq;
 
 namespace NationalInstruments.VeriStand.SystemStorage
 {
-    public enum NodeType { Node, Channel, CHANNEL = Channel, Alias, WAVEFORM }
+    public enum NodeType { Node, Channel, Alias, WAVEFORM }
 
-    public enum PropertyContent { NUMERIC, STRING, BOOLEAN, CONNECTED, DataSource, DataSourceType = DataSource }
+    public enum PropertyContent { NUMERIC, STRING, BOOLEAN, CONNECTED, DataSource }
 
     public enum WaveformTypeDataType { Voltage, Double }
 

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace NationalInstruments.VeriStand.SystemStorage
 {
-    public enum TraversalMode { DepthFirstPreorder, DEPTH_FIRST = DepthFirstPreorder, LEAF_ONLY, ResolveReferencesToOriginal }
+    public enum TraversalMode { DepthFirstPreorder, LEAF_ONLY, ResolveReferencesToOriginal }
 
     public interface ITraverseNodeFilter
     {
